@@ -128,10 +128,12 @@ namespace Server.Shell
             EnsureDirectoryExists(settingsSnapshot.LogsDir());
             try
             {
-                Console.WriteLine("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
+                ConsoleWriter.Info("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
                 StorageConfigurationStartupService.DefaultProviderName = "SQLite";
                 ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
                 this._serviceProvider = AutofacConfiguratorFactory.Create(this._appSettings, startupArguments, this._runtimeContext).Configure();
+                this._startupServiceController = this._serviceProvider.GetRequiredService<StartupServiceController>();
+                this._startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
                 this._webHost = this._serviceProvider.GetRequiredService<IWebHost>();
                 this._webHost.Initialize<TStartup>(additionalControllerAssemblies, this._fileLoggerWriter);
 
@@ -148,6 +150,15 @@ namespace Server.Shell
             }
         }
 
+        /// <summary>
+        /// The start of the Windows service: the same as the command line's, with its arguments.
+        /// </summary>
+        public void Start(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            this.Initialize<Startup>(this._runtimeContext.StartupArguments, [], start: true);
+        }
+
         public void Shutdown()
         {
             ApplicationLog.WriteInfo(new ApplicationStopLogEntry());
@@ -157,7 +168,7 @@ namespace Server.Shell
         {
             if (!Directory.Exists(dir))
             {
-                Console.WriteLine("Creating directory: {0}", dir);
+                ConsoleWriter.Info("Creating directory: " + dir);
                 Directory.CreateDirectory(dir);
             }
         }
