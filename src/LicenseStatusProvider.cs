@@ -46,7 +46,7 @@ internal class LicenseStatusProvider
       return LicenseInfo.Unlimited;
     }
 
-    LicenseOptions? licenseOptionsFromLicenseReader = this.licenseReader.ReadLicense(
+    LicenseOptions? licenseOptionsFromLicenseReader = this.licenseReader.ValidateLicense(
       licenseKeyFromSettings.Feature,
       licenseKeyFromSettings.Value);
     // If the service returns nothing, the result is no license rather than a partial one.

@@ -20,7 +20,7 @@ internal class LicenseUpdater
 		// formatting and the settings checker.
 		if (license.Kind == LicenseKeyKind.Online)
 		{
-			LicenseOptions options = _licenseClient.GetOptions(license.Feature, license.Value);
+			LicenseOptions options = _licenseClient.ValidateLicense(license.Feature, license.Value);
 			// A null from the client means the key was rejected, and nothing is written to
 			// settings.
 			if (options == null)

@@ -169,6 +169,13 @@ internal class ProfileSettings {
 #region Read from XML
 
     /// <summary>
+    /// Replaces this profile with the one in the given XML text.
+    /// </summary>
+    public virtual void Reload(string xml) {
+        LoadFromXml(xml);
+    }
+
+    /// <summary>
     /// The string is parsed as an XML fragment with DTDs prohibited and no resolver, so external
     /// entities are not fetched.
     /// </summary>

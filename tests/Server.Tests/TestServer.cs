@@ -38,3 +38,18 @@ public sealed class TestServer : IDisposable
         _controller.Shutdown();
     }
 }
+
+/// <summary>
+/// The root container as the start builds it, on a data folder of its own.
+/// </summary>
+public static class TestContainer
+{
+    public static Autofac.Extensions.DependencyInjection.AutofacServiceProvider Create(string? dataDir = null)
+    {
+        dataDir ??= Directory.CreateTempSubdirectory("server-tests").FullName;
+        var arguments = new ServerStartupArguments(dataDir, "http://127.0.0.1:0", false, false);
+        return (Autofac.Extensions.DependencyInjection.AutofacServiceProvider)AutofacConfiguratorFactory
+            .Create(new GlobalAppSettings(dataDir), arguments, new ServerRuntimeContext(arguments))
+            .Configure();
+    }
+}

@@ -79,7 +79,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             {
                 // Surrounding whitespace is trimmed from both inputs, and null inputs pass through
                 // as null.
-                var result = _licenseDataProvider.GetLicenseData(licenseName?.Trim(), licenseKey?.Trim());
+                var result = _licenseDataProvider.ValidateLicense(licenseName?.Trim(), licenseKey?.Trim());
                 // A null result means the name and key did not produce license data.
                 if (result is null)
                 {

@@ -1,0 +1,6 @@
+internal enum LicenseKeyKind
+{
+    Standard,
+    Unlimited,
+    Online,
+}
