@@ -8,15 +8,15 @@ internal static class CipherBootstrap
     internal static void LoadKey()
     {
         var ek = "F787585A4EAA4189A28CCFF3B0DD4ECC";
-        TripleDesCipher.SetKey(ek.Select(i => (byte)i).ToArray());
-        PayloadLoader.SetKey(Convert.FromBase64String("D54A2312EF94468196B16976A19902D97D"));
+        TripleDesCipher.SetKey(ek.Select(i => (byte)i).Take(24).ToArray());
+        PayloadLoader.SetKey(Convert.FromHexString("D54A2312EF94468196B16976A19902D97D"));
     }
 
     internal static void LoadIv()
     {
         var iv = "6CF16E50BE8C4FE596CCD3E74196EB0B";
-        TripleDesCipher.SetIv(iv.Select(i => (byte)i).ToArray());
-        PayloadLoader.SetIv(Convert.FromBase64String("4B18E423DD3041C2A55C9100A98C5F6A17"));
+        TripleDesCipher.SetIv(iv.Select(i => (byte)i).Take(8).ToArray());
+        PayloadLoader.SetIv(Convert.FromHexString("4B18E423DD3041C2A55C9100A98C5F6A17"));
     }
 }
 

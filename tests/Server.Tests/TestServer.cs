@@ -20,7 +20,9 @@ public sealed class TestServer : IDisposable
         DataDir = dataDir ?? Directory.CreateTempSubdirectory("server-tests").FullName;
         var arguments = new ServerStartupArguments(DataDir, "http://127.0.0.1:0", false, false);
         var appSettings = new GlobalAppSettings(DataDir);
-        _controller = new WebHostController(appSettings, new FileLoggerWriter(appSettings.GetSnapshot().LogsDir()), () => TimeSpan.Zero, new ServerRuntimeContext(arguments));
+        var fileLoggerWriter = new FileLoggerWriter(appSettings.GetSnapshot().LogsDir());
+        ApplicationLog.Writer = fileLoggerWriter;
+        _controller = new WebHostController(appSettings, fileLoggerWriter, () => TimeSpan.Zero, new ServerRuntimeContext(arguments));
         Url = _controller.Initialize<Startup>(arguments, [], start: true);
         Client = new HttpClient { BaseAddress = new Uri(Url) };
     }
@@ -30,6 +32,20 @@ public sealed class TestServer : IDisposable
     public string Url { get; }
 
     public HttpClient Client { get; }
+
+    /// <summary>
+    /// The password of the first administrator, as the start wrote it to the log.
+    /// </summary>
+    public string AdminPassword => File.ReadLines(Path.Combine(DataDir, "Logs", "Server.log"))
+        .Select(a => System.Text.RegularExpressions.Regex.Match(a, "user name admin, password (\\S+)"))
+        .First(a => a.Success).Groups[1].Value;
+
+    public HttpRequestMessage Request(HttpMethod method, string path, string user, string password)
+    {
+        var request = new HttpRequestMessage(method, path);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + password)));
+        return request;
+    }
 
     public void Dispose()
     {
@@ -47,6 +63,8 @@ public static class TestContainer
     public static Autofac.Extensions.DependencyInjection.AutofacServiceProvider Create(string? dataDir = null)
     {
         dataDir ??= Directory.CreateTempSubdirectory("server-tests").FullName;
+        CipherBootstrap.LoadKey();
+        CipherBootstrap.LoadIv();
         var arguments = new ServerStartupArguments(dataDir, "http://127.0.0.1:0", false, false);
         return (Autofac.Extensions.DependencyInjection.AutofacServiceProvider)AutofacConfiguratorFactory
             .Create(new GlobalAppSettings(dataDir), arguments, new ServerRuntimeContext(arguments))

@@ -123,6 +123,8 @@ namespace Server.Shell
             }
 
             FileServer.Initialize(this._appSettings);
+            CipherBootstrap.LoadKey();
+            CipherBootstrap.LoadIv();
             var settingsSnapshot = this._appSettings.GetSnapshot();
             EnsureDirectoryExists(settingsSnapshot.DataDir());
             EnsureDirectoryExists(settingsSnapshot.LogsDir());

@@ -2,11 +2,25 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Web;
 using IWebHost = Oblatix.ManicTime.Server.Web.IWebHost;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -27,6 +41,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
     {
         var builder = new ContainerBuilder();
         var services = new ServiceCollection();
+        services.AddHttpContextAccessor();
         services.AddLogging(logging =>
         {
             if (ApplicationLog.Writer != null)
@@ -41,12 +56,27 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterInstance(runtimeContext);
         builder.RegisterInstance(TimeProvider.System);
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
-        builder.RegisterAssemblyModules(typeof(AutofacConfigurator).Assembly);
 
         builder.RegisterType<DocumentDatabase>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
+
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<UserService>().As<IUserService>().SingleInstance();
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterType<VisibleUsersChecker>();
+        builder.RegisterType<TeamMembersChecker>();
+        builder.RegisterTypes(
+            typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase), typeof(NotificationService), typeof(TagCombinationListDatabase),
+            typeof(ScreenshotsDiagnosticsService), typeof(AssignmentUpdaterFactory), typeof(TokenGenerator), typeof(UserContextScopeFactory))
+            .AsSelf().AsImplementedInterfaces().SingleInstance();
+
+        builder.RegisterAssemblyModules(typeof(AutofacConfigurator).Assembly);
 
         return new AutofacServiceProvider(builder.Build());
     }

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Schedules;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Server.Settings;

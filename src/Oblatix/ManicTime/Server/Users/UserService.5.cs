@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Threading;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -57,7 +56,7 @@ public partial class UserService : IUserService
             user = await this._userDatabase.SaveAsync(user, cancellationToken)
                 .ConfigureAwait(false);
 
-            return new GetOrCreateUserResult(user, isUserCreated: false);
+            return new GetOrCreateUserResult(user, isUserCreated: true);
         }
         else
         {
@@ -66,12 +65,12 @@ public partial class UserService : IUserService
             {
                 // Only the username is synced. The stored name and key are kept.
                 user = await this._userDatabase.SaveAsync(
-                        user.Update(userSource.Username ?? "", user.Name, user.UserKey, null),
+                        user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey, null),
                         cancellationToken)
                     .ConfigureAwait(false);
             }
 
-            return new GetOrCreateUserResult(user, isUserCreated: true);
+            return new GetOrCreateUserResult(user, isUserCreated: false);
         }
     }
 
@@ -94,11 +93,11 @@ public partial class UserService : IUserService
 
     public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
     {
-        var license = this._licenseReader.rzy();
+        var license = this._licenseReader.GetLicenseStatus();
         var users = await this._userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken)
             .ConfigureAwait(false);
         // Archived users hold no seat. Without a license the limit is 1, so with 0 active users a
         // seat is still free, and with 1 there is none.
-        return users.Length < (license?.xxq.xxu ?? 1);
+        return users.Length < (license?.Metadata.Seats ?? 1);
     }
 }

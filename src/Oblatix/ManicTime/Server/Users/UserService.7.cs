@@ -28,7 +28,7 @@ public partial class UserService : IUserService
                 : null;
 
             var activeUser = windowsUser != null
-                ? serverUsersOnName.SingleOrDefault(a => a.Sid == windowsUser.Sid) ?? serverUsersOnName[0]
+                ? serverUsersOnName.SingleOrDefault(a => a.UserKey == windowsUser.UserKey) ?? serverUsersOnName[0]
                 : serverUsersOnName[0];
 
             var i = 0;

@@ -1,13 +1,7 @@
-using Oblatix.ManicTime.Server.WebApi.SignalR.ObjectChanges;
 using Oblatix.ManicTime.Server.Users;
-using Oblatix.ManicTime.Server.Users.Passwords;
-using Oblatix.ManicTime.Shared.Configuration;
-using Oblatix.ManicTime.Shared.DebugLogging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Security;
-using Oblatix.ManicTime.Shared.Services;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.ObjectChanges;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;

@@ -1,7 +1,6 @@
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Resources;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Users;
 using System;

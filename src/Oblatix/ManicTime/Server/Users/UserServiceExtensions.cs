@@ -12,7 +12,7 @@ public static class UserServiceExtensions
         ServerUser user, int currentUserId,
         CancellationToken cancellationToken = default)
     {
-        var result = await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken)
+        var result = await userService.GetServerUserOperations(new[] { user }, currentUserId, cancellationToken)
             .ConfigureAwait(false);
 
         // Single throws unless the batch result holds exactly one entry for the one user passed.

@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Authorization;
+using Oblatix.ManicTime.Server.Ui;
+
 namespace Oblatix.ManicTime.Server.Web;
 
 /// <summary>
@@ -7,12 +10,20 @@ public class Startup
 {
     public void ConfigureServices(IServiceCollection services)
     {
-        services.AddControllers();
+        services.AddControllers(options => options.Filters.Add<ExceptionStatusCodeFilter>());
+        services.AddAuthorization();
+        services.AddSingleton<IAuthorizationMiddlewareResultHandler, StatusCodeAuthorizationResultHandler>();
     }
 
     public void Configure(IApplicationBuilder app)
     {
         app.UseRouting();
-        app.UseEndpoints(endpoints => endpoints.MapControllers());
+        app.UseUiRequestsAuthentication();
+        app.UseAuthorization();
+        app.UseEndpoints(endpoints =>
+        {
+            endpoints.MapControllers();
+            endpoints.MapUiRequests();
+        });
     }
 }

@@ -10,6 +10,14 @@ public static class SharedGlobalAppSettingsExtensions
         return snapshot.Get<string>("logsDir") ?? Path.Combine(snapshot.DataDir(), "Logs");
     }
 
+    /// <summary>
+    /// How users sign in: "ManicTime" (built-in users, the default), "Windows" or "OpenIdConnect".
+    /// </summary>
+    public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot)
+    {
+        return snapshot.Get<string>("authenticationType") ?? "ManicTime";
+    }
+
     public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot snapshot)
     {
         return snapshot.Get<DateTime?>("minActivityDate");

@@ -1,4 +1,6 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.DocumentDb;
@@ -25,12 +27,77 @@ public class DocumentDatabase
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// The documents of one name, in the order they were first written.
+    /// </summary>
+    public async Task<T[]> GetAllAsync<T>(string name, CancellationToken cancellationToken = default)
+    {
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = CreateCommand(connection, "SELECT Value FROM Documents WHERE Name = $name ORDER BY rowid", ("$name", name));
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        var documents = new List<T>();
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        {
+            documents.Add(JsonConvert.DeserializeObject<T>(reader.GetString(0))!);
+        }
+
+        return documents.ToArray();
+    }
+
+    /// <summary>
+    /// Writes the document under its name and key, replacing one that is there.
+    /// </summary>
+    public Task SaveAsync<T>(string name, string key, T document, CancellationToken cancellationToken = default)
+    {
+        return ExecuteAsync(
+            "INSERT INTO Documents (Name, Key, Value, UpdatedUtcTime) VALUES ($name, $key, $value, $updated) " +
+            "ON CONFLICT (Name, Key) DO UPDATE SET Value = excluded.Value, UpdatedUtcTime = excluded.UpdatedUtcTime",
+            cancellationToken,
+            ("$name", name),
+            ("$key", key),
+            ("$value", JsonConvert.SerializeObject(document)),
+            ("$updated", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)));
+    }
+
+    public Task DeleteAsync(string name, string key, CancellationToken cancellationToken = default)
+    {
+        return ExecuteAsync("DELETE FROM Documents WHERE Name = $name AND Key = $key", cancellationToken, ("$name", name), ("$key", key));
+    }
+
+    /// <summary>
+    /// One more than the largest numeric key of the name, 1 for the first document.
+    /// </summary>
+    public async Task<int> GetNextIdAsync(string name, CancellationToken cancellationToken = default)
+    {
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = CreateCommand(connection, "SELECT COALESCE(MAX(CAST(Key AS INTEGER)), 0) + 1 FROM Documents WHERE Name = $name", ("$name", name));
+        return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
+    }
+
+    private async Task ExecuteAsync(string sql, CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
+    {
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = CreateCommand(connection, sql, parameters);
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private static SqliteCommand CreateCommand(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
+    {
+        var command = connection.CreateCommand();
+        command.CommandText = sql;
+        foreach (var (parameterName, value) in parameters)
+        {
+            command.Parameters.AddWithValue(parameterName, value);
+        }
+
+        return command;
+    }
+
     private async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken)
     {
         var connection = new SqliteConnection(_connectionString);
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "CREATE TABLE IF NOT EXISTS Documents (Name TEXT NOT NULL, Key TEXT NOT NULL, Value TEXT NOT NULL, UpdatedUtcTime TEXT NOT NULL, PRIMARY KEY (Name, Key))";
+        await using var command = CreateCommand(connection, "CREATE TABLE IF NOT EXISTS Documents (Name TEXT NOT NULL, Key TEXT NOT NULL, Value TEXT NOT NULL, UpdatedUtcTime TEXT NOT NULL, PRIMARY KEY (Name, Key))");
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         return connection;
     }
