@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 
 internal static class LicenseSettingsChecker
@@ -19,6 +20,24 @@ internal static class LicenseSettingsChecker
         catch (IndexOutOfRangeException e)
         {
             throw new InvalidOperationException("license-settings-invalid", e);
+        }
+    }
+
+    /// <summary>
+    /// The global vars of a deployment file pass the same check as the licensing entry of the
+    /// settings; a missing file or Global passes. Without throwOnError a refused entry gives
+    /// false.
+    /// </summary>
+    public static bool CheckGlobalVars(DeploymentFileDto? deploymentFile, bool throwOnError)
+    {
+        try
+        {
+            Check(deploymentFile?.Global == null ? null : new ClientSettings(deploymentFile.Global).DeserializeGlobal()?.Licensing);
+            return true;
+        }
+        catch (InvalidOperationException) when (!throwOnError)
+        {
+            return false;
         }
     }
 }

@@ -40,11 +40,20 @@ public sealed class TestServer : IDisposable
         .Select(a => System.Text.RegularExpressions.Regex.Match(a, "user name admin, password (\\S+)"))
         .First(a => a.Success).Groups[1].Value;
 
-    public HttpRequestMessage Request(HttpMethod method, string path, string user, string password)
+    /// <summary>
+    /// Sends a request signed in as the user (the first administrator when no user is named).
+    /// </summary>
+    public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? user = null, string? password = null, string? json = null)
     {
         var request = new HttpRequestMessage(method, path);
-        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + password)));
-        return request;
+        var credentials = user == null ? "admin:" + AdminPassword : user + ":" + password;
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
+        if (json != null)
+        {
+            request.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+        }
+
+        return Client.SendAsync(request);
     }
 
     public void Dispose()

@@ -242,9 +242,7 @@ public class UserTests : IDisposable
         using var server = new TestServer();
         async Task<HttpStatusCode> PostAsync(string password)
         {
-            var request = server.Request(HttpMethod.Post, "ui-api/requests", "admin", password);
-            request.Content = new StringContent("{\"type\":\"none\"}");
-            return (await server.Client.SendAsync(request)).StatusCode;
+            return (await server.SendAsync(HttpMethod.Post, "ui-api/requests", "admin", password, "{\"type\":\"none\"}")).StatusCode;
         }
 
         Assert.Equal(HttpStatusCode.NotFound, await PostAsync(server.AdminPassword));

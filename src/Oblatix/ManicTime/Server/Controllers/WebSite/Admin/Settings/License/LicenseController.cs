@@ -43,7 +43,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
                 return null;
             }
             // A trial reports only the seat count. Name, key and upgrade date are left null.
-            if (licenseData.License.Kind == LicenseKind.Trial)
+            if (licenseData.License.Kind == LicenseKeyKind.Unlimited)
             {
                 return new LicenseViewModel
                 {
