@@ -1,3 +1,4 @@
+using System.Reactive.Subjects;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Web;
@@ -6,6 +7,7 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -65,6 +67,8 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
         builder.RegisterType<ServerRoleDatabase>().SingleInstance();
         builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.RegisterInstance(new Subject<TeamSaved>()).As<IObservable<TeamSaved>>().As<IObserver<TeamSaved>>();
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
         builder.RegisterType<UserService>().As<IUserService>().SingleInstance();
         builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
@@ -77,6 +81,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
             .AsSelf().AsImplementedInterfaces().SingleInstance();
 
         builder.RegisterAssemblyModules(typeof(AutofacConfigurator).Assembly);
+        builder.RegisterPrimaryTeams();
 
         return new AutofacServiceProvider(builder.Build());
     }

@@ -11,7 +11,12 @@ public record TeamMember(int UserId, string? EnvironmentId = null, bool IsManage
 
 public record Team(int TeamId, string Name, TeamMember[] Members);
 
-public class TeamDatabase(DocumentDatabase documentDatabase)
+public record TeamSaved(Team Team);
+
+/// <summary>
+/// The teams; every save is published to the server's one TeamSaved observable.
+/// </summary>
+public class TeamDatabase(DocumentDatabase documentDatabase, IObserver<TeamSaved> teamSavedObserver)
 {
     private const string DocumentName = "team";
 
@@ -28,6 +33,7 @@ public class TeamDatabase(DocumentDatabase documentDatabase)
         }
 
         await documentDatabase.SaveAsync(DocumentName, team.TeamId.ToString(CultureInfo.InvariantCulture), team, cancellationToken).ConfigureAwait(false);
+        teamSavedObserver.OnNext(new TeamSaved(team));
         return team;
     }
 }
