@@ -19,9 +19,12 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ServerTagging;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
@@ -70,6 +73,9 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterInstance(new Subject<TeamSaved>()).As<IObservable<TeamSaved>>().As<IObserver<TeamSaved>>();
         builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
         builder.RegisterType<UserService>().As<IUserService>().SingleInstance();
         builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
         builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();

@@ -2,12 +2,13 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Authorization.Policy;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Oblatix.ManicTime.Shared;
 
 namespace Oblatix.ManicTime.Server.Web;
 
 /// <summary>
 /// Answers the exceptions that stand for a refused request with their status code: a refused
-/// permission with 403.
+/// permission with 403, a missing object with 404 and an invalid operation with 400.
 /// </summary>
 public class ExceptionStatusCodeFilter : IExceptionFilter
 {
@@ -16,6 +17,8 @@ public class ExceptionStatusCodeFilter : IExceptionFilter
         int? statusCode = context.Exception switch
         {
             UnauthorizedAccessException => StatusCodes.Status403Forbidden,
+            NotFoundException => StatusCodes.Status404NotFound,
+            OperationValidationException => StatusCodes.Status400BadRequest,
             _ => null,
         };
         if (statusCode != null)

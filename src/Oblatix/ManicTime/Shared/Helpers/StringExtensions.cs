@@ -7,3 +7,22 @@ public static class StringExtensions
         return string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
     }
 }
+
+public static class CaseExtensions
+{
+    /// <summary>
+    /// "RelatedActivityId" gives "relatedActivityId".
+    /// </summary>
+    public static string ToCamelCase(this string value)
+    {
+        return string.IsNullOrEmpty(value) ? value : char.ToLowerInvariant(value[0]) + value[1..];
+    }
+
+    /// <summary>
+    /// "relatedActivityId" gives "RelatedActivityId".
+    /// </summary>
+    public static string ToPascalCase(this string value)
+    {
+        return string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value[1..];
+    }
+}
