@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
-using Oblatix.ManicTime.Shared.Licensing;
 using Microsoft.Extensions.DependencyInjection;
 
 internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
@@ -24,16 +23,16 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
     {
         var licenseInfo = _licenseStatusProvider.GetLicenseStatus();
         // No licence or an expired one yields no key, which turns categorization off.
-        if (licenseInfo == null || licenseInfo.Status.IsExpired)
+        if (licenseInfo == null || licenseInfo.Metadata.IsEnabled)
         {
             return null;
         }
 
         // Paid licences get a key that stays stable for the licence, the Base64 MD5 of its UTF-8
         // key string; trials fall back to the stored-document token.
-        if (licenseInfo.License.Type != LicenseType.Trial)
+        if (licenseInfo.License.Kind != LicenseKeyKind.Unlimited)
         {
-            return Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(licenseInfo.License.Key)));
+            return Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(licenseInfo.License.FormatKey())));
         }
 
         return await _documentVersionProvider.GetVersionAsync();

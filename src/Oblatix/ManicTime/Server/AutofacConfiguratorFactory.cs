@@ -3,11 +3,13 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Web;
 using IWebHost = Oblatix.ManicTime.Server.Web.IWebHost;
+using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -19,6 +21,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.ServerTagging;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Tagging;
@@ -65,6 +68,17 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterType<DocumentDatabase>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<DefaultWebCatApiKeyStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<DocumentVersionProvider>().SingleInstance();
+        if (HostEnvironment.Type == HostEnvironmentType.Cloud)
+        {
+            builder.RegisterType<CloudWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        }
+        else
+        {
+            builder.RegisterType<HashedWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        }
+
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
 
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
@@ -87,6 +101,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
             .AsSelf().AsImplementedInterfaces().SingleInstance();
 
         builder.RegisterAssemblyModules(typeof(AutofacConfigurator).Assembly);
+        builder.RegisterActiveDirectory();
         builder.RegisterPrimaryTeams();
 
         return new AutofacServiceProvider(builder.Build());

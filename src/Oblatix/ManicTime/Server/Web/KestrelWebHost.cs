@@ -3,6 +3,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 
 namespace Oblatix.ManicTime.Server.Web;
@@ -37,6 +38,7 @@ public sealed class KestrelWebHost(ILifetimeScope rootLifetimeScope, ServerStart
     {
         _host = new HostBuilder()
             .UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(rootLifetimeScope))
+            .ConfigureAppConfiguration(configuration => configuration.AddJsonFile(rootLifetimeScope.Resolve<GlobalAppSettings>().FileName, optional: true))
             .ConfigureLogging(logging =>
             {
                 // The root container already logs to the application log's writer.

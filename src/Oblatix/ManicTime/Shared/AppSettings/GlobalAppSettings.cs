@@ -34,7 +34,6 @@ public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDispos
 public class GlobalAppSettings
 {
     private readonly string _dataDir;
-    private readonly string _fileName;
     private readonly SemaphoreSlim _updateLock = new(1, 1);
     private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
     private JObject _values;
@@ -42,9 +41,11 @@ public class GlobalAppSettings
     public GlobalAppSettings(string dataDir)
     {
         _dataDir = Path.GetFullPath(dataDir);
-        _fileName = Path.Combine(_dataDir, "settings.json");
-        _values = File.Exists(_fileName) ? JObject.Parse(File.ReadAllText(_fileName)) : new JObject();
+        FileName = Path.Combine(_dataDir, "settings.json");
+        _values = File.Exists(FileName) ? JObject.Parse(File.ReadAllText(FileName)) : new JObject();
     }
+
+    public string FileName { get; }
 
     public IGlobalAppSettingsSnapshot GetSnapshot(string? tenantUid = null, bool forceRefresh = false)
     {
@@ -90,7 +91,7 @@ public class GlobalAppSettings
     private async Task CommitAsync(JObject values, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(_dataDir);
-        await File.WriteAllTextAsync(_fileName, values.ToString(), cancellationToken).ConfigureAwait(false);
+        await File.WriteAllTextAsync(FileName, values.ToString(), cancellationToken).ConfigureAwait(false);
         _values = (JObject)values.DeepClone();
         Action<IGlobalAppSettingsSnapshot>[] subscribers;
         lock (_subscribers)

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -59,6 +60,20 @@ public class DocumentDatabase
             ("$updated", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)));
     }
 
+    /// <summary>
+    /// The key and last write time of each document of one name.
+    /// </summary>
+    public async IAsyncEnumerable<DocumentMetadata> GetMetadataAsync(string name, DocumentQuery query, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = CreateCommand(connection, "SELECT Key, UpdatedUtcTime FROM Documents WHERE Name = $name ORDER BY rowid", ("$name", name));
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        {
+            yield return new DocumentMetadata(reader.GetString(0), DateTime.Parse(reader.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
+        }
+    }
+
     public Task DeleteAsync(string name, string key, CancellationToken cancellationToken = default)
     {
         return ExecuteAsync("DELETE FROM Documents WHERE Name = $name AND Key = $key", cancellationToken, ("$name", name), ("$key", key));
@@ -101,4 +116,14 @@ public class DocumentDatabase
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         return connection;
     }
+}
+
+public record DocumentMetadata(string Key, DateTime UpdatedUtcTime);
+
+/// <summary>
+/// Which documents of a name a read gives: All gives every one.
+/// </summary>
+public record DocumentQuery
+{
+    public static DocumentQuery All { get; } = new();
 }
