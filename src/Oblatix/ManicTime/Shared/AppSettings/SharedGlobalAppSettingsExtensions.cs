@@ -11,7 +11,7 @@ public static class SharedGlobalAppSettingsExtensions
     }
 
     /// <summary>
-    /// How users sign in: "ManicTime" (built-in users, the default), "Windows" or "OpenIdConnect".
+    /// How users sign in: built-in users (the default), "Windows" or "OpenIdConnect".
     /// </summary>
     public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot)
     {

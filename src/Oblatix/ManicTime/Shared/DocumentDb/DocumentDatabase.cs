@@ -13,6 +13,7 @@ namespace Oblatix.ManicTime.Shared.DocumentDb;
 public class DocumentDatabase
 {
     private readonly string _connectionString;
+    private bool _tableCreated;
 
     public DocumentDatabase(GlobalAppSettings appSettings)
     {
@@ -112,8 +113,13 @@ public class DocumentDatabase
     {
         var connection = new SqliteConnection(_connectionString);
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = CreateCommand(connection, "CREATE TABLE IF NOT EXISTS Documents (Name TEXT NOT NULL, Key TEXT NOT NULL, Value TEXT NOT NULL, UpdatedUtcTime TEXT NOT NULL, PRIMARY KEY (Name, Key))");
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        if (!_tableCreated)
+        {
+            await using var command = CreateCommand(connection, "CREATE TABLE IF NOT EXISTS Documents (Name TEXT NOT NULL, Key TEXT NOT NULL, Value TEXT NOT NULL, UpdatedUtcTime TEXT NOT NULL, PRIMARY KEY (Name, Key))");
+            await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            _tableCreated = true;
+        }
+
         return connection;
     }
 }
