@@ -204,11 +204,12 @@ public class UserTests : IDisposable
     }
 
     [Fact]
-    public async Task Duplicate_windows_user_names_are_renamed_except_the_first()
+    public async Task Duplicate_windows_user_names_are_renamed_except_the_first_and_no_directory_changes_them()
     {
         await Users.GetOrCreateUsersAsync([new WindowsUser("S-1-1", @"DOM\eve"), new WindowsUser("S-1-2", @"DOM\EVE"), new WindowsUser("S-1-3", @"DOM\eve")]);
 
         await Users.RenameDuplicateUsernames(default);
+        await Users.UpdateNamesFromActiveDirectory(await Database.GetAllUsersAsync(), default);
 
         Assert.Equal([@"DOM\eve", @"DOM\EVE_old", @"DOM\eve_old1"], (await Database.GetAllUsersAsync()).Select(a => a.Username));
     }
