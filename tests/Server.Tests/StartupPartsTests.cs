@@ -1,7 +1,10 @@
+using System.Collections.Concurrent;
 using System.Xml.Linq;
+using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -95,12 +98,19 @@ public class StartupPartsTests
     }
 
     [Fact]
-    public void A_sampling_percentage_in_the_settings_enables_sampling_at_start()
+    public void A_sampling_percentage_in_the_settings_samples_all_but_the_excluded_types_at_start()
     {
         const string connectionString = "\"connectionString\":\"InstrumentationKey=00000000-0000-0000-0000-000000000001;IngestionEndpoint=http://127.0.0.1:9/;LiveEndpoint=http://127.0.0.1:9/\"";
 
-        Assert.Contains("Sampling enabled", StartAndReadLog("{\"appInsights\":{" + connectionString + ",\"sampling\":{\"Percentage\":50}}}"));
-        Assert.DoesNotContain("Sampling enabled", StartAndReadLog("{\"appInsights\":{" + connectionString + "}}"));
+        var (log, received) = StartAndSendTelemetry("{\"appInsights\":{" + connectionString + ",\"sampling\":{\"Percentage\":25,\"ExcludedTypes\":[\"Event\",\"Exception\"]}}}");
+        Assert.Contains("Sampling enabled", log);
+        Assert.Equal(400, received[typeof(EventTelemetry)]);
+        Assert.Equal(400, received[typeof(ExceptionTelemetry)]);
+        Assert.InRange(received[typeof(RequestTelemetry)], 40, 180);
+
+        (log, received) = StartAndSendTelemetry("{\"appInsights\":{" + connectionString + "}}");
+        Assert.DoesNotContain("Sampling enabled", log);
+        Assert.Equal(400, received[typeof(RequestTelemetry)]);
     }
 
     [Fact]
@@ -130,12 +140,66 @@ public class StartupPartsTests
         return services.BuildServiceProvider().GetRequiredService<IDataProtectionProvider>().CreateProtector("tests");
     }
 
-    private static string StartAndReadLog(string settingsJson)
+    /// <summary>
+    /// Starts the server on the settings, sends 400 events, exceptions and requests through its
+    /// client and counts those of them that reach its channel, by type.
+    /// </summary>
+    private static (string Log, Dictionary<Type, int> Received) StartAndSendTelemetry(string settingsJson)
     {
         var dataDir = Directory.CreateTempSubdirectory("server-tests").FullName;
         File.WriteAllText(Path.Combine(dataDir, "settings.json"), settingsJson);
-        new TestServer(dataDir).Dispose();
-        return File.ReadAllText(Path.Combine(dataDir, "Logs", "Server.log"));
+        var sent = Enumerable.Range(0, 400)
+            .SelectMany(_ => new ITelemetry[] { new EventTelemetry("event"), new ExceptionTelemetry(new InvalidOperationException()), new RequestTelemetry { Name = "request" } })
+            .ToHashSet();
+        CountingStartup.Received.Clear();
+        using (new TestServer(dataDir, (controller, arguments) => controller.Initialize<CountingStartup>(arguments, [], start: true)))
+        {
+            foreach (var item in sent)
+            {
+                CountingStartup.Client.Track(item);
+            }
+        }
+
+        var received = CountingStartup.Received.Where(sent.Contains).GroupBy(a => a.GetType()).ToDictionary(a => a.Key, a => a.Count());
+        return (File.ReadAllText(Path.Combine(dataDir, "Logs", "Server.log")), received);
+    }
+
+    /// <summary>
+    /// The server's start, with a channel that keeps what reaches it in place of the one that sends.
+    /// </summary>
+    private sealed class CountingStartup(IConfiguration configuration) : ITelemetryChannel
+    {
+        private readonly Startup _startup = new(configuration);
+
+        public static ConcurrentQueue<ITelemetry> Received { get; } = new();
+
+        public static TelemetryClient Client { get; private set; }
+
+        public bool? DeveloperMode { get; set; }
+
+        public string EndpointAddress { get; set; }
+
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<ITelemetryChannel>(this);
+            _startup.ConfigureServices(services);
+        }
+
+        public void Configure(IApplicationBuilder app)
+        {
+            _startup.Configure(app);
+            Client = app.ApplicationServices.GetRequiredService<TelemetryClient>();
+        }
+
+        public void Send(ITelemetry item) => Received.Enqueue(item);
+
+        public void Flush()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
     }
 
     private sealed class CollectingProcessor(List<ITelemetry> items) : ITelemetryProcessor

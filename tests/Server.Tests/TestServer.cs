@@ -15,7 +15,8 @@ public sealed class TestServer : IDisposable
 {
     private readonly WebHostController _controller;
 
-    public TestServer(string? dataDir = null)
+    /// <param name="initialize">The start, when not <see cref="Startup"/>'s.</param>
+    public TestServer(string? dataDir = null, Func<WebHostController, ServerStartupArguments, string>? initialize = null)
     {
         DataDir = dataDir ?? Directory.CreateTempSubdirectory("server-tests").FullName;
         var arguments = new ServerStartupArguments(DataDir, "http://127.0.0.1:0", false, false);
@@ -23,7 +24,7 @@ public sealed class TestServer : IDisposable
         var fileLoggerWriter = new FileLoggerWriter(appSettings.GetSnapshot().LogsDir());
         ApplicationLog.Writer = fileLoggerWriter;
         _controller = new WebHostController(appSettings, fileLoggerWriter, () => TimeSpan.Zero, new ServerRuntimeContext(arguments));
-        Url = _controller.Initialize<Startup>(arguments, [], start: true);
+        Url = initialize != null ? initialize(_controller, arguments) : _controller.Initialize<Startup>(arguments, [], start: true);
         Client = new HttpClient { BaseAddress = new Uri(Url) };
     }
 

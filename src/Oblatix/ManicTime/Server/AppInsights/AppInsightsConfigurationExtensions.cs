@@ -29,9 +29,9 @@ public static class AppInsightsConfigurationExtensions
 			if (samplingSettings.ExcludedCategories != null || samplingSettings.ExcludedMinSeverityLevel != null)
 				builder.Use(next => new ExtendedSamplingTelemetryProcessor(next, samplingSettings.ExcludedCategories, samplingSettings.ExcludedMinSeverityLevel));
 
-			// For example, ["Event","Exception"] becomes "Event,Exception". A null value excludes
+			// For example, ["Event","Exception"] becomes "Event;Exception". A null value excludes
 			// no types.
-			string? telemetryTypes = samplingSettings.ExcludedTypes != null ? string.Join(",", samplingSettings.ExcludedTypes) : null;
+			string? telemetryTypes = samplingSettings.ExcludedTypes != null ? string.Join(";", samplingSettings.ExcludedTypes) : null;
 			builder.UseSampling(samplingSettings.Percentage.Value, telemetryTypes);
 			
 			// Build must run for the processors added above to take effect on the sink.

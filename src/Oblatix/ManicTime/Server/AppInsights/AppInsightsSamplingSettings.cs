@@ -8,7 +8,7 @@ namespace Oblatix.ManicTime.Server.AppInsights;
 public class AppInsightsSamplingSettings
 {
 	public double? Percentage { get; set; } // normal configuration field is named MaxTelemetryItemsPerSecond, but we prefer Percentage for simple value setup
-	public string[]? ExcludedTypes { get; set; } // telemetry of the listed types is not sampled, joined into a comma-separated list, none excluded when null
+	public string[]? ExcludedTypes { get; set; } // telemetry of the listed types is not sampled, joined into a semicolon-separated list, none excluded when null
 	/// <summary>
 	/// Prefixes are matched without regard to case.
 	/// </summary>

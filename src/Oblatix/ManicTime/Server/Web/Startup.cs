@@ -23,10 +23,16 @@ public class Startup(IConfiguration configuration)
             (options, snapshot, loggerFactory) => options.XmlRepository = new DataProtectionKeyRepository(snapshot, loggerFactory));
 
         // Application Insights only with a connection string in the settings: without one no
-        // telemetry is collected or sent.
+        // telemetry is collected or sent. Sampling is the fixed percentage that ConfigureAppInsights
+        // sets, not the SDK's adaptive sampling, and no cloud instance metadata is asked for.
         if (configuration["appInsights:connectionString"] is { Length: > 0 } connectionString)
         {
-            services.AddApplicationInsightsTelemetry(options => options.ConnectionString = connectionString);
+            services.AddApplicationInsightsTelemetry(options =>
+            {
+                options.ConnectionString = connectionString;
+                options.EnableAdaptiveSampling = false;
+                options.EnableAzureInstanceMetadataTelemetryModule = false;
+            });
             services.Configure<AppInsightsSamplingSettings>(configuration.GetSection("appInsights:sampling"));
             _appInsightsAdded = true;
         }
