@@ -47,17 +47,22 @@ public class TimelineTests
     }
 
     [Fact]
-    public async Task Merging_refuses_unknown_keys_a_missing_or_same_target_and_users_without_write()
+    public async Task Merging_refuses_unknown_or_others_keys_a_missing_or_same_target_and_users_without_write()
     {
         using var server = new TestServer();
         using var container = TestContainer.Create(server.DataDir);
         var timelines = container.GetRequiredService<ITimelineService>();
-        await timelines.SaveTimelineAsync(new Timeline("server-tags", new TimelineUser(1, "admin")) { SchemaName = ServerTagTimelineService.SchemaName });
-        await timelines.SaveTimelineAsync(new Timeline("bobs", new TimelineUser(2, "bob")) { SchemaName = "Tags" });
+        var bob = new TimelineUser(2, "bob");
+        await timelines.SaveTimelineAsync(new Timeline("admins", new TimelineUser(1, "admin")) { SchemaName = "Tags" });
+        await timelines.SaveTimelineAsync(new Timeline("bob-tags", bob) { SchemaName = ServerTagTimelineService.SchemaName });
+        await timelines.SaveTimelineAsync(new Timeline("bobs", bob) { SchemaName = "Tags", Tags = [Own] });
 
         Assert.Equal(HttpStatusCode.NotFound, (await server.SendAsync(HttpMethod.Post, "ui-api/myTimelines/unknown/merge")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Post, "ui-api/myTimelines/admins/merge")).StatusCode);
+        await timelines.SaveTimelineAsync(new Timeline("server-tags", new TimelineUser(1, "admin")) { SchemaName = ServerTagTimelineService.SchemaName });
         Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Post, "ui-api/myTimelines/server-tags/merge")).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Post, "ui-api/myTimelines/bobs/merge")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await server.SendAsync(HttpMethod.Post, "ui-api/myTimelines/bobs/merge")).StatusCode);
+        Assert.Equal([Own], (await timelines.GetTimelineAsync("bobs"))!.Tags);
 
         await container.GetRequiredService<ServerRoleDatabase>().SaveAsync(new RoleModel { RoleId = ServerRoleDatabase.AdministratorsRoleId, Name = "Administrators", Users = [] });
         await container.GetRequiredService<ServerRoleDatabase>().SaveAsync(new RoleModel { RoleId = "users", Name = "Users", Users = [], IsDefault = false });

@@ -42,13 +42,23 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
         }
 
         [HttpPost("{timelineKey}/merge")]
-        public Task Merge(string timelineKey, CancellationToken cancellationToken)
+        public async Task Merge(string timelineKey, CancellationToken cancellationToken)
         {
-            return myTimelinesControllerService.MergeTimelineIntoServerTagTimelineAsync(timelineKey, cancellationToken);
+            await AssertOwnTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            await myTimelinesControllerService.MergeTimelineIntoServerTagTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         }
 
         [HttpDelete("{timelineKey}")]
         public async Task Delete(string timelineKey, CancellationToken cancellationToken)
+        {
+            await AssertOwnTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            await timelineService.DeleteTimelineAsync(timelineKey, "Deleted by its owner", userAccessor.User, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Requires write permission; another user's timeline is not found, as an unknown one.
+        /// </summary>
+        private async Task AssertOwnTimelineAsync(string timelineKey, CancellationToken cancellationToken)
         {
             authorizationTokenAccessor.Token.AssertAuthorized(Operation.Write);
             var timeline = await timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
@@ -56,8 +66,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
             {
                 throw new NotFoundException($"Timeline {timelineKey} not found!");
             }
-
-            await timelineService.DeleteTimelineAsync(timelineKey, "Deleted by its owner", userAccessor.User, cancellationToken).ConfigureAwait(false);
         }
     }
 }
