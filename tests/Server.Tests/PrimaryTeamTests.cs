@@ -43,7 +43,7 @@ public class PrimaryTeamTests : IDisposable
         await Teams.SaveAsync(first with { Members = [] });
 
         Assert.Equal(second.TeamId, await WaitForPrimaryTeamAsync(both, second.TeamId, TimeSpan.FromSeconds(5)));
-        Assert.Null(await GetPrimaryTeamAsync(single));
+        Assert.Null(await WaitForPrimaryTeamAsync(single, null, TimeSpan.FromSeconds(5)));
 
         await _container.GetRequiredService<StartupServiceController>().StopAllServicesAsync(TimeSpan.FromSeconds(10), default);
         await Teams.SaveAsync(second with { Members = [] });
@@ -74,7 +74,7 @@ public class PrimaryTeamTests : IDisposable
         return (await _container.GetRequiredService<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserId(user.UserId))).Single().PrimaryTeamId;
     }
 
-    private async Task<int?> WaitForPrimaryTeamAsync(ServerUser user, int teamId, TimeSpan timeout)
+    private async Task<int?> WaitForPrimaryTeamAsync(ServerUser user, int? teamId, TimeSpan timeout)
     {
         var until = DateTime.UtcNow + timeout;
         while (await GetPrimaryTeamAsync(user) != teamId && DateTime.UtcNow < until)

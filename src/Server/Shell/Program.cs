@@ -28,6 +28,7 @@ public static class Program
         if (startupArguments.RunAsService && OperatingSystem.IsWindows())
         {
             ServiceBase.Run(new WebHostService(webHostController));
+            webHostController.Shutdown();
             return 0;
         }
 
