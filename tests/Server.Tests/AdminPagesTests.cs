@@ -71,6 +71,8 @@ public class AdminPagesTests : IDisposable
 
         Assert.Equal(HttpStatusCode.NoContent, (await _server.SendAsync(HttpMethod.Get, "ui-api/setup")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await _server.SendAsync(HttpMethod.Get, "ui-api/setup", "plain", "pw")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await _server.SendAsync(HttpMethod.Post, "ui-api/setup", "plain", "pw")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await _server.SendAsync(HttpMethod.Get, "ui-api/setup/checkUser?clientPassword=pw&clientUsername=plain", "plain", "pw")).StatusCode);
         Assert.Equal(ClientValidStatus.Valid, await CheckUserAsync(_server, "Plain"));
         Assert.Equal(ClientValidStatus.Locked, await CheckUserAsync(_server, "locked"));
         Assert.Equal(ClientValidStatus.Invalid, await CheckUserAsync(_server, "nobody"));

@@ -55,6 +55,8 @@ public class SetupController : Controller
     [HttpGet("checkUser")]
     public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.SetupPosting);
+
         if (!string.IsNullOrEmpty(clientUsername))
         {
             try
@@ -101,6 +103,8 @@ public class SetupController : Controller
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.SetupPosting);
+
         Response.ContentType = MediaTypes.ApplicationJson;
 
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
