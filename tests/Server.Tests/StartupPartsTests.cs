@@ -83,7 +83,7 @@ public class StartupPartsTests
     }
 
     [Fact]
-    public void Keys_are_stored_one_file_each_and_unreadable_files_are_deleted()
+    public void Keys_are_stored_one_file_each_and_unparsable_files_are_deleted_but_locked_ones_kept()
     {
         var dataDir = Directory.CreateTempSubdirectory("server-tests").FullName;
         var repository = new DataProtectionKeyRepository(new GlobalAppSettings(dataDir).GetSnapshot(), NullLoggerFactory.Instance);
@@ -94,6 +94,12 @@ public class StartupPartsTests
 
         Assert.Equal(["1", "2"], repository.GetAllElements().Select(a => a.Value).Order());
         Assert.False(File.Exists(badFile));
+        var lockedFile = Path.Combine(dataDir, "DataProtection-Keys", "key-1.xml");
+        using (File.Open(lockedFile, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Equal(["2"], repository.GetAllElements().Select(a => a.Value));
+        }
+        Assert.Equal(["1", "2"], repository.GetAllElements().Select(a => a.Value).Order());
         Assert.Throws<InvalidOperationException>(() => repository.StoreElement(new XElement("key"), "../key"));
     }
 
