@@ -29,7 +29,7 @@ namespace Oblatix.ManicTime.Server.Users
 				}
 
 				var existing = await _userDatabase
-					.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None)
+					.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
 					.ConfigureAwait(false);
 
 				var existingUser = existing.SingleOrDefault();
