@@ -50,19 +50,15 @@ internal class DataProtectionKeyRepository : IXmlRepository
 		{
 			result = File.ReadAllBytes(fileName).ToXml();
 		}
-		catch (Exception exc) when (exc is IOException or UnauthorizedAccessException)
-		{
-			// A file that cannot be read now (locked, or a passing I/O error) is logged and skipped,
-			// and kept, so its key loads again next time.
-			_logger.LogError(exc, "Error reading '{FileName}'", fileName);
-			result = null;
-		}
 		catch (Exception exc)
 		{
 			_logger.LogError(exc, "Error reading '{FileName}'", fileName);
 			// A file that cannot be parsed is logged, deleted and skipped, so one bad file
 			// does not stop the other keys from loading.
-			File.Delete(fileName);
+			// A file that cannot be read now (locked, or a passing I/O error) is logged and skipped
+			// but kept, so its key loads again next time.
+			if (exc is not (IOException or UnauthorizedAccessException))
+				File.Delete(fileName);
 			result = null;
 		}
 		return result;
