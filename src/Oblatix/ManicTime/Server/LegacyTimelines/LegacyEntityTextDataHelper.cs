@@ -39,12 +39,12 @@ public static class LegacyEntityTextDataHelper
 		{
 			textData = textData.Substring(1);
 		}
-		XElement xElement = ((!string.IsNullOrEmpty(textData)) ? XDocument.Parse(textData).Root : null);
-		if (xElement == null)
+		XElement root = ((!string.IsNullOrEmpty(textData)) ? XDocument.Parse(textData).Root : null);
+		if (root == null)
 		{
 			yield break;
 		}
-		foreach (XElement item in xElement.Elements())
+		foreach (XElement item in root.Elements())
 		{
 			// Empty elements and IsOvernightActivity are never returned.
 			if (item.IsEmpty || !(item.Name.LocalName != "IsOvernightActivity"))
@@ -66,9 +66,9 @@ public static class LegacyEntityTextDataHelper
 		}
 	}
 
-	public static string GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId, string activityNotes, ExpandoObject other)
+	public static string GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId, string activityNotes, ExpandoObject other)
 	{
-		return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+		return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
 	}
 
 	public static string GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject other)
@@ -94,17 +94,17 @@ public static class LegacyEntityTextDataHelper
 		{
 			return null;
 		}
-		IEnumerable<KeyValuePair<string, object>> enumerable = other ?? Enumerable.Empty<KeyValuePair<string, object>>();
+		IEnumerable<KeyValuePair<string, object>> values = other ?? Enumerable.Empty<KeyValuePair<string, object>>();
 		if (relatedActivityId.HasValue)
 		{
-			enumerable = enumerable.Append(new KeyValuePair<string, object>("RelatedActivityId", relatedActivityId.Value));
+			values = values.Append(new KeyValuePair<string, object>("RelatedActivityId", relatedActivityId.Value));
 		}
 		if (notes != null)
 		{
-			enumerable = enumerable.Append(new KeyValuePair<string, object>("Notes", notes));
+			values = values.Append(new KeyValuePair<string, object>("Notes", notes));
 		}
 		// Keys are Pascal-cased here, reversing the camel casing in GetValuesFromTextData.
-		XElement[] array = enumerable.Select((KeyValuePair<string, object> x) => new XElement(x.Key.ToPascalCase(), x.Value)).ToArray();
+		XElement[] array = values.Select((KeyValuePair<string, object> x) => new XElement(x.Key.ToPascalCase(), x.Value)).ToArray();
 		if (!array.Any())
 		{
 			return null;

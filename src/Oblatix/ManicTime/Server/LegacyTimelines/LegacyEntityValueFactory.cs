@@ -18,14 +18,14 @@ public static class LegacyEntityValueFactory
 	/// </summary>
 	public static EntityValues CreateGroup(GroupResource group, Dictionary<string, Change> folders)
 	{
-		IEnumerable<KeyValuePair<string, object>> enumerable = LegacyEntityTextDataHelper.GetValuesFromTextData(group.TextData).ToArray();
+		IEnumerable<KeyValuePair<string, object>> values = LegacyEntityTextDataHelper.GetValuesFromTextData(group.TextData).ToArray();
 		// DisplayName is used only when the text data has no non-null name, so a name from text
 		// data wins.
-		if (enumerable.All((KeyValuePair<string, object> a) => a.Key != "name" || a.Value == null))
+		if (values.All((KeyValuePair<string, object> a) => a.Key != "name" || a.Value == null))
 		{
-			enumerable = enumerable.Append(new KeyValuePair<string, object>("name", group.DisplayName));
+			values = values.Append(new KeyValuePair<string, object>("name", group.DisplayName));
 		}
-		return EntityValues.CreateNonNullValues(enumerable.Append(new KeyValuePair<string, object>("color", group.Color)).Append(new KeyValuePair<string, object>("skipColor", group.SkipColor)).Append(new KeyValuePair<string, object>("icon16", group.Icon16))
+		return EntityValues.CreateNonNullValues(values.Append(new KeyValuePair<string, object>("color", group.Color)).Append(new KeyValuePair<string, object>("skipColor", group.SkipColor)).Append(new KeyValuePair<string, object>("icon16", group.Icon16))
 			.Append(new KeyValuePair<string, object>("icon32", group.Icon32))
 			.Append(new KeyValuePair<string, object>("folderId", (group.FolderId != null) ? new int?(folders[group.FolderId].EntityId) : ((int?)null)))
 			.Append(new KeyValuePair<string, object>("key", group.DisplayKey))
