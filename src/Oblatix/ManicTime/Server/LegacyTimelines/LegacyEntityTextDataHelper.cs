@@ -47,7 +47,7 @@ public static class LegacyEntityTextDataHelper
 		foreach (XElement item in root.Elements())
 		{
 			// Empty elements and IsOvernightActivity are never returned.
-			if (item.IsEmpty || !(item.Name.LocalName != "IsOvernightActivity"))
+			if (item.IsEmpty || item.Name.LocalName == "IsOvernightActivity")
 			{
 				continue;
 			}
@@ -110,8 +110,7 @@ public static class LegacyEntityTextDataHelper
 			return null;
 		}
 		XName textDataRootName = GetTextDataRootName(schemaName, entityTypeName);
-		object[] array2 = array;
-		return new XElement(textDataRootName, array2).ToString(SaveOptions.DisableFormatting);
+		return new XElement(textDataRootName, array).ToString(SaveOptions.DisableFormatting);
 	}
 
 	private static XName GetTextDataRootName(string schemaName, string entityTypeName)
