@@ -53,11 +53,9 @@ public class ExtendedSamplingTelemetryProcessor : ITelemetryProcessor
 			// through the category rule.
 			if (telemetry is TraceTelemetry traceTelemetry)
 			{
-				SeverityLevel? severityLevel = traceTelemetry.SeverityLevel;
-				SeverityLevel? excludedMinSeverityLevel = _excludedMinSeverityLevel;
 				// This is a lifted comparison, so a trace with no severity compares false and is
 				// sampled normally.
-				return severityLevel >= excludedMinSeverityLevel;
+				return traceTelemetry.SeverityLevel >= _excludedMinSeverityLevel;
 			}
 		}
 		return false;
