@@ -7,8 +7,8 @@ internal static class CipherBootstrap
 {
     internal static void LoadKey()
     {
-        var ek = "F787585A4EAA4189A28CCFF3B0DD4ECC";
-        TripleDesCipher.SetKey(ek.Select(i => (byte)i).Take(24).ToArray());
+        var key = "F787585A4EAA4189A28CCFF3B0DD4ECC";
+        TripleDesCipher.SetKey(key.Select(i => (byte)i).Take(24).ToArray());
         PayloadLoader.SetKey(Convert.FromHexString("D54A2312EF94468196B16976A19902D97D"));
     }
 

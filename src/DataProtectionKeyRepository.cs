@@ -92,8 +92,8 @@ internal class DataProtectionKeyRepository : IXmlRepository
 
 	private DirectoryInfo GetStorageFolder()
 	{
-		var assemblyLocation = Path.Combine(_globalSettings.DataDir(), "DataProtection-Keys");
-		return new DirectoryInfo(assemblyLocation);
+		var keysFolder = Path.Combine(_globalSettings.DataDir(), "DataProtection-Keys");
+		return new DirectoryInfo(keysFolder);
 	}
 
 	private XElement? LoadXml(FileSystemInfo file)
